@@ -1,0 +1,10 @@
+namespace MovieMaker.Models.Model.EnumType
+{
+    /// <summary>
+    /// 文件类型
+    /// </summary>
+    public enum FileType
+    {
+        Video
+    }
+}
