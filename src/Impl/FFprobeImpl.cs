@@ -146,8 +146,10 @@ namespace MovieMaker.FFmpeg.Impl
                 _dicProcess[id] = process;
 
                 // The process may still be running after 30 seconds. In that case, whatever output
-                // was collected so far is used.
-                process.WaitForExit(30 * 1000);
+                // was collected so far is used. Once it has exited, the wait with no timeout lets the
+                // last stderr lines arrive before the read is cancelled.
+                if (process.WaitForExit(30 * 1000))
+                    process.WaitForExit();
                 process.CancelErrorRead();
                 process.ErrorDataReceived -= new DataReceivedEventHandler(Output);
                 _dicProcess.TryRemove(id, out _);
