@@ -1,5 +1,6 @@
 using MovieMaker.FFmpeg.Models;
 using MovieMaker.Models.Model;
+using System.Globalization;
 using Xunit;
 
 namespace MovieMaker.FFmpeg.Tests
@@ -45,6 +46,24 @@ namespace MovieMaker.FFmpeg.Tests
 
             Assert.Equal(dispWidth, info.DispWidth);
             Assert.Equal(dispHeight, info.DispHeight);
+        }
+
+        [Fact]
+        public void ReadsFrameRateAndRotationTheSameUnderADecimalCommaCulture()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                var info = new VideoInfo(Report("1920x1080", "1:1", "16:9", "    Side data:      displaymatrix: rotation of -90.00 degrees"));
+
+                Assert.Equal(29.97, info.Fps);
+                Assert.Equal(1080, info.DispWidth);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]

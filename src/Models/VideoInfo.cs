@@ -1,5 +1,6 @@
 using MovieMaker.Models.Model;
 using System;
+using System.Globalization;
 using System.IO;
 using System.Text.RegularExpressions;
 
@@ -208,7 +209,7 @@ namespace MovieMaker.FFmpeg.Models
             if (matches.Count > 0)
             {
                 // "29.97 fps" gives 29.97. On failure TryParse sets the frame rate to 0.
-                double.TryParse(matches[0].Value.Replace(" fps", "").Trim(), out _fps);
+                double.TryParse(matches[0].Value.Replace(" fps", "").Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out _fps);
             }
         }
 
@@ -286,7 +287,7 @@ namespace MovieMaker.FFmpeg.Models
                 {
                     // For text like "rotation of -90.00 degrees", this stores -90. If parsing
                     // fails, TryParse leaves 0, which means no rotation.
-                    double.TryParse(matches[0].Value.Replace("degrees", "").Trim(), out _rotation);
+                    double.TryParse(matches[0].Value.Replace("degrees", "").Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out _rotation);
                 }
             }
         }
