@@ -25,7 +25,15 @@ namespace MovieMaker.FFmpeg.Tests
         public ClipFixture()
         {
             Directory.CreateDirectory(Folder);
-            using (var process = Process.Start("ffmpeg", $"-v error -f lavfi -i testsrc=size=320x240:rate=25:duration=2 -pix_fmt yuv420p \"{Clip}\""))
+            Make(Clip, "320x240");
+        }
+
+        /// <summary>
+        /// Writes a 2 second clip of the given size at 25 fps to path, replacing any file there.
+        /// </summary>
+        public static void Make(string path, string size)
+        {
+            using (var process = Process.Start("ffmpeg", $"-v error -y -f lavfi -i testsrc=size={size}:rate=25:duration=2 -pix_fmt yuv420p \"{path}\""))
             {
                 process.WaitForExit();
             }
@@ -73,6 +81,14 @@ namespace MovieMaker.FFmpeg.Tests
                 Assert.Equal(25, info.Fps);
                 Assert.Equal("00:00:02.00", info.Duration);
                 Assert.Null(ffmpeg.GetVideoInfo(Path.Combine(_clip.Folder, "missing.mp4")));
+
+                // Paths that differ only in non-ASCII characters are different clips.
+                var large = Path.Combine(_clip.Folder, "ä.mp4");
+                var small = Path.Combine(_clip.Folder, "ö.mp4");
+                File.Copy(_clip.Clip, large);
+                ClipFixture.Make(small, "160x120");
+                Assert.Equal(320, ffmpeg.GetVideoInfo(large).Width);
+                Assert.Equal(160, ffmpeg.GetVideoInfo(small).Width);
             }
         }
 
@@ -83,9 +99,11 @@ namespace MovieMaker.FFmpeg.Tests
             using (var ffmpeg = NewFFmpeg())
             {
                 Assert.True(ffmpeg.VideoFrameToImage(_clip.Clip, 25, image, 160, 120));
-            }
+                Assert.Equal((160, 120), PngSize(image));
 
-            Assert.Equal((160, 120), PngSize(image));
+                // No image from ffmpeg is a failure.
+                Assert.False(ffmpeg.VideoFrameToImage(Path.Combine(_clip.Folder, "missing.mp4"), 25, image, 160, 120));
+            }
         }
 
         [Fact]
@@ -95,9 +113,26 @@ namespace MovieMaker.FFmpeg.Tests
             using (var ffmpeg = NewFFmpeg())
             {
                 Assert.True(ffmpeg.FrameToImage(_clip.Clip, 25, image, 160, 120));
+                Assert.Equal((320, 240), PngSize(image));
+
+                // No image from the worker is a failure.
+                Assert.False(ffmpeg.FrameToImage(Path.Combine(_clip.Folder, "missing.mp4"), 25, image, 160, 120));
             }
 
-            Assert.Equal((320, 240), PngSize(image));
+            // The same clip path made again at another size gives a frame of the new size.
+            var resized = Path.Combine(_clip.Folder, "resized.mp4");
+            File.Copy(_clip.Clip, resized);
+            using (var ffmpeg = NewFFmpeg())
+            {
+                Assert.True(ffmpeg.FrameToImage(resized, 25, image, 160, 120));
+            }
+            ClipFixture.Make(resized, "160x120");
+            using (var ffmpeg = NewFFmpeg())
+            {
+                Assert.True(ffmpeg.FrameToImage(resized, 25, image, 160, 120));
+            }
+
+            Assert.Equal((160, 120), PngSize(image));
         }
 
         [Fact]

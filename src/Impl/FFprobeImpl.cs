@@ -56,8 +56,7 @@ namespace MovieMaker.FFmpeg.Impl
         {
             VideoInfo videoInfo;
 
-            // The cache key is the MD5 of the path. ASCII encoding turns non-ASCII characters into
-            // "?", so paths that differ only in such characters share a cache entry.
+            // The cache key is the MD5 of the path's UTF-8 bytes.
             var id = CreateMD5(input);
             if (_dicVideoInfo.TryGetValue(id, out videoInfo))
                 return videoInfo;
@@ -145,11 +144,13 @@ namespace MovieMaker.FFmpeg.Impl
                 var id = pHandle.ToInt64();
                 _dicProcess[id] = process;
 
-                // The process may still be running after 30 seconds. In that case, whatever output
-                // was collected so far is used. Once it has exited, the wait with no timeout lets the
-                // last stderr lines arrive before the read is cancelled.
+                // The process may still be running after 30 seconds. In that case it is killed and
+                // whatever output was collected so far is used. Once it has exited, the wait with no
+                // timeout lets the last stderr lines arrive before the read is cancelled.
                 if (process.WaitForExit(30 * 1000))
                     process.WaitForExit();
+                else
+                    process.Kill();
                 process.CancelErrorRead();
                 process.ErrorDataReceived -= new DataReceivedEventHandler(Output);
                 _dicProcess.TryRemove(id, out _);
@@ -185,7 +186,7 @@ namespace MovieMaker.FFmpeg.Impl
         {
             using (MD5 mD5 = MD5.Create())
             {
-                var ancoding = Encoding.ASCII.GetBytes(input);
+                var ancoding = Encoding.UTF8.GetBytes(input);
                 var mD5Data = mD5.ComputeHash(ancoding);
                 var sBuilder = new StringBuilder();
                 for (int i = 0; i < mD5Data.Length; i++)

@@ -44,24 +44,23 @@ namespace MovieMaker.FFmpeg.Impl
             try
             {
                 var md5Name = MD5Utl.GetMD5String(input);
-                // The cache name is the path hash plus the frame number. Size is not part of the
-                // name, so the same frame asked for at a different size reuses the first image.
-                var sIndex = $"{md5Name}_{frame}{Path.GetExtension(image)}";
+                // The cache name is the path hash plus the frame number and the size, so the same
+                // frame asked for at a different size is made again.
+                var sIndex = $"{md5Name}_{frame}_{width}x{height}{Path.GetExtension(image)}";
                 var cacheFile = Path.Combine(_cachePath, sIndex);
                 if (!File.Exists(cacheFile))
                 {
                     PRE_SNAP_PIC(input, frame, cacheFile, width, height);
                 }
 
-                // If the worker made no file, nothing is copied and true is still returned.
-                if (File.Exists(cacheFile))
-                {
-                    File.Copy(cacheFile, image, true);
-                }
+                // If the worker made no file, nothing is copied and false is returned.
+                if (!File.Exists(cacheFile))
+                    return false;
+                File.Copy(cacheFile, image, true);
             }
             catch
             {
-                // False is returned only when an exception is thrown, for example when the copy
+                // False is also returned when an exception is thrown, for example when the copy
                 // fails.
                 return false;
             }

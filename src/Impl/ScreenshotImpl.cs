@@ -67,10 +67,9 @@ namespace MovieMaker.FFmpeg.Impl
                     Exec(processStartInfo, cmdArgs, cacheFile);
                 }
 
-                if (File.Exists(cacheFile))
-                {
-                    File.Copy(cacheFile, image, true);
-                }
+                if (!File.Exists(cacheFile))
+                    return false;
+                File.Copy(cacheFile, image, true);
                 return true;
             }
             catch (Exception)
@@ -200,9 +199,14 @@ namespace MovieMaker.FFmpeg.Impl
                 var id = pHandle.ToInt64();
                 _dicProcess[id] = process;
 
-                // If ffmpeg does not exit within 30 seconds, the wait ends and the process is
-                // disposed but not killed.
-                process.WaitForExit(30 * 1000);
+                // If ffmpeg does not exit within 30 seconds, it is killed and the part of the image
+                // that it may have written is deleted.
+                if (!process.WaitForExit(30 * 1000))
+                {
+                    process.Kill();
+                    process.WaitForExit();
+                    File.Delete(newFile);
+                }
                 process.CancelErrorRead();
                 _dicProcess.TryRemove(id, out _);
             }
