@@ -110,9 +110,11 @@ namespace MovieMaker.FFmpeg.Tests
         public void FrameToImageHasTheWorkerWriteAFrameOfTheDisplaySize()
         {
             var image = Path.Combine(_clip.Folder, "snap.png");
+            var resized = Path.Combine(_clip.Folder, "resized.mp4");
+            File.Copy(_clip.Clip, resized);
             using (var ffmpeg = NewFFmpeg())
             {
-                Assert.True(ffmpeg.FrameToImage(_clip.Clip, 25, image, 160, 120));
+                Assert.True(ffmpeg.FrameToImage(resized, 25, image, 160, 120));
                 Assert.Equal((320, 240), PngSize(image));
 
                 // No image from the worker is a failure.
@@ -120,12 +122,6 @@ namespace MovieMaker.FFmpeg.Tests
             }
 
             // The same clip path made again at another size gives a frame of the new size.
-            var resized = Path.Combine(_clip.Folder, "resized.mp4");
-            File.Copy(_clip.Clip, resized);
-            using (var ffmpeg = NewFFmpeg())
-            {
-                Assert.True(ffmpeg.FrameToImage(resized, 25, image, 160, 120));
-            }
             ClipFixture.Make(resized, "160x120");
             using (var ffmpeg = NewFFmpeg())
             {
