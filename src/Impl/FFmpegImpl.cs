@@ -22,8 +22,8 @@ namespace MovieMaker.FFmpeg.Impl
         private readonly ILog _logger;
         private readonly ScreenshotImpl _screenshotImpl;
         private readonly FFprobeImpl _ffprobeImpl;
-        private readonly PRE_SNAP_PIC9099 _pRE_SNAP_PIC;
-        private readonly FFmpegExecImpl fmpegExecImpl;
+        private readonly PreSnapPicImpl _preSnapPicImpl;
+        private readonly FFmpegExecImpl _ffmpegExecImpl;
         private readonly IPCContainer _ipcContainer;
 
         /// <summary>
@@ -36,8 +36,8 @@ namespace MovieMaker.FFmpeg.Impl
             _ipcContainer = ipcContainer;
             _screenshotImpl = new ScreenshotImpl(logger);
             _ffprobeImpl = new FFprobeImpl(_logger);
-            _pRE_SNAP_PIC = new PRE_SNAP_PIC9099(_logger, ipcContainer);
-            fmpegExecImpl = new FFmpegExecImpl(_logger);
+            _preSnapPicImpl = new PreSnapPicImpl(_logger, ipcContainer);
+            _ffmpegExecImpl = new FFmpegExecImpl(_logger);
 
             // Kills ffmpeg and ffprobe left over from an earlier session before any new ones
             // start.
@@ -123,7 +123,7 @@ namespace MovieMaker.FFmpeg.Impl
                 height = videoInfo.DispHeight;
             }
 
-            return _pRE_SNAP_PIC.FrameToImage(input, frame, image, width, height);
+            return _preSnapPicImpl.FrameToImage(input, frame, image, width, height);
         }
 
         /// <summary>
@@ -148,7 +148,7 @@ namespace MovieMaker.FFmpeg.Impl
         /// <param name="output"></param>
         public void RunCommand(string command, DataReceivedEventHandler output)
         {
-            fmpegExecImpl.RunCommand(command, output);
+            _ffmpegExecImpl.RunCommand(command, output);
         }
 
         #region 关闭进程
@@ -160,7 +160,7 @@ namespace MovieMaker.FFmpeg.Impl
         {
             _ffprobeImpl.Dispose();
             _screenshotImpl.Dispose();
-            fmpegExecImpl.Dispose();
+            _ffmpegExecImpl.Dispose();
             this.CloseFFmpeg();
         }
 

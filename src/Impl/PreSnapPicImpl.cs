@@ -13,14 +13,14 @@ namespace MovieMaker.FFmpeg.Impl
     /// <summary>
     /// 获取图片
     /// </summary>
-    class PRE_SNAP_PIC9099
+    class PreSnapPicImpl
     {
         private readonly ILog _logger;
         private readonly IPCContainer _IPCContainer;
         private readonly string _cachePath;
         private readonly int _cacheMax = 500;//最多缓存500个视频画面
 
-        public PRE_SNAP_PIC9099(ILog logger, IPCContainer ipcContainer)
+        public PreSnapPicImpl(ILog logger, IPCContainer ipcContainer)
         {
             _logger = logger;
             _IPCContainer = ipcContainer;
@@ -50,7 +50,7 @@ namespace MovieMaker.FFmpeg.Impl
                 var cacheFile = Path.Combine(_cachePath, sIndex);
                 if (!File.Exists(cacheFile))
                 {
-                    PRE_SNAP_PIC(input, frame, cacheFile, width, height);
+                    PreSnapPic(input, frame, cacheFile, width, height);
                 }
 
                 // If the worker made no file, nothing is copied and false is returned.
@@ -67,7 +67,7 @@ namespace MovieMaker.FFmpeg.Impl
             return true;
         }
 
-        private void PRE_SNAP_PIC(string input, int frame, string image, int width, int height)
+        private void PreSnapPic(string input, int frame, string image, int width, int height)
         {
             var info = new SnapPicContent()
             {
