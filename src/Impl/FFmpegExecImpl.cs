@@ -62,8 +62,7 @@ namespace MovieMaker.FFmpeg.Impl
                 process.Start();
                 process.BeginErrorReadLine();
 
-                IntPtr pHandle = process.Handle;
-                var id = pHandle.ToInt64();
+                var id = process.Handle.ToInt64();
                 // The handle is read after Start, because Process.Handle throws before the process
                 // starts.
                 _dicProcess[id] = process;

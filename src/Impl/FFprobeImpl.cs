@@ -140,8 +140,7 @@ namespace MovieMaker.FFmpeg.Impl
                 process.Start();
                 process.BeginErrorReadLine();
 
-                IntPtr pHandle = process.Handle;
-                var id = pHandle.ToInt64();
+                var id = process.Handle.ToInt64();
                 _dicProcess[id] = process;
 
                 // The process may still be running after 30 seconds. In that case it is killed and
@@ -186,8 +185,7 @@ namespace MovieMaker.FFmpeg.Impl
         {
             using (MD5 mD5 = MD5.Create())
             {
-                var ancoding = Encoding.UTF8.GetBytes(input);
-                var mD5Data = mD5.ComputeHash(ancoding);
+                var mD5Data = mD5.ComputeHash(Encoding.UTF8.GetBytes(input));
                 var sBuilder = new StringBuilder();
                 for (int i = 0; i < mD5Data.Length; i++)
                 {

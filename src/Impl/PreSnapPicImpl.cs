@@ -46,8 +46,8 @@ namespace MovieMaker.FFmpeg.Impl
                 var md5Name = MD5Utl.GetMD5String(input);
                 // The cache name is the path hash plus the frame number and the size, so the same
                 // frame asked for at a different size is made again.
-                var sIndex = $"{md5Name}_{frame}_{width}x{height}{Path.GetExtension(image)}";
-                var cacheFile = Path.Combine(_cachePath, sIndex);
+                var cacheName = $"{md5Name}_{frame}_{width}x{height}{Path.GetExtension(image)}";
+                var cacheFile = Path.Combine(_cachePath, cacheName);
                 if (!File.Exists(cacheFile))
                 {
                     PreSnapPic(input, frame, cacheFile, width, height);
@@ -109,11 +109,9 @@ namespace MovieMaker.FFmpeg.Impl
             //按时间排序
             listFile = listFile.OrderByDescending(t => t.CreationTime).ToList();
 
-            int i = 0;
             for (int j = 0; j < listFile.Count; j++)
             {
-                i++;
-                if (i > _cacheMax)
+                if (j >= _cacheMax)
                 {
                     listFile[j].Delete();
                 }

@@ -56,8 +56,8 @@ namespace MovieMaker.FFmpeg.Impl
                 var md5Name = MD5Utl.GetMD5String(input);
                 // The cache name includes the size that was asked for. Null sizes give "_x", so
                 // such requests share one entry per frame.
-                var sIndex = $"{md5Name}_{frame}_{width}x{height}{Path.GetExtension(image)}";
-                var cacheFile = Path.Combine(_cachePath, sIndex);
+                var cacheName = $"{md5Name}_{frame}_{width}x{height}{Path.GetExtension(image)}";
+                var cacheFile = Path.Combine(_cachePath, cacheName);
                 if (!File.Exists(cacheFile))
                 {
                     // -ss is placed before -i, so ffmpeg seeks before decoding. This is fast, but
@@ -106,11 +106,9 @@ namespace MovieMaker.FFmpeg.Impl
 
         string FrameToDuration(double frame, VideoInfo videoInfo)
         {
-            double timeBaseNum = ProfileFPS;
-
             // At 25 fps, frame 50 becomes 2000 ms, which is "00:00:02.000". Hours wrap at 24,
             // because only ts.Hours is used.
-            TimeSpan ts = TimeSpan.FromMilliseconds(FrameToMilliseconds(timeBaseNum, frame));
+            TimeSpan ts = TimeSpan.FromMilliseconds(FrameToMilliseconds(ProfileFPS, frame));
 
             string hours = ts.Hours.ToString("00");
             string mi = ts.Minutes.ToString("00");
@@ -148,11 +146,9 @@ namespace MovieMaker.FFmpeg.Impl
             //按时间排序
             listFile = listFile.OrderByDescending(t => t.CreationTime).ToList();
 
-            int i = 0;
             for (int j = 0; j < listFile.Count; j++)
             {
-                i++;
-                if (i > _cacheMax)
+                if (j >= _cacheMax)
                 {
                     listFile[j].Delete();
                 }
@@ -195,8 +191,7 @@ namespace MovieMaker.FFmpeg.Impl
                 process.Start();
                 process.BeginErrorReadLine();
 
-                IntPtr pHandle = process.Handle;
-                var id = pHandle.ToInt64();
+                var id = process.Handle.ToInt64();
                 _dicProcess[id] = process;
 
                 // If ffmpeg does not exit within 30 seconds, it is killed and the part of the image

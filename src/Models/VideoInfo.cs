@@ -14,7 +14,7 @@ namespace MovieMaker.FFmpeg.Models
     {
         private readonly string _ffprobeInfo;
 
-        #region Const
+        #region Fields
 
         private double _fps;
         private int _height;
@@ -27,7 +27,7 @@ namespace MovieMaker.FFmpeg.Models
         private string _SAR;
         private int _width;
 
-        #endregion Const
+        #endregion Fields
 
         public VideoInfo(VideoProperty videoProperty)
         {
@@ -265,15 +265,13 @@ namespace MovieMaker.FFmpeg.Models
             {
                 // A SAR wider than tall stretches the width. For example, 1440x1080 with SAR 4:3
                 // gives a display width of 1920 and keeps the height.
-                var sarHeightTemp = (int)(sarWidth / sarHeight * width);
-                DispWidth = sarHeightTemp;
+                DispWidth = (int)(sarWidth / sarHeight * width);
             }
             else
             {
                 // Otherwise the height is stretched. For example, SAR 1:2 on a height of 540 gives
                 // 1080.
-                var sarWidthTemp = (int)(sarHeight / sarWidth * height);
-                DispHeight = sarWidthTemp;
+                DispHeight = (int)(sarHeight / sarWidth * height);
             }
         }
 
